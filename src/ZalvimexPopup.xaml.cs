@@ -278,7 +278,7 @@ namespace zalvimex.eid.reader
 
                         Logger.LogInfo("OpenPatientProfile: Opening browser with url: " + content);
 
-                        _patientNotificationViewModel.OpenBrowser(content, fromcrm: false);
+                        _patientNotificationViewModel.OpenBrowser(content, privateMode: false);
 
                     }
                     else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)

@@ -1,4 +1,3 @@
-using zalvimex.eid.reader.Controls;
 using System;
 using System.Globalization;
 using System.Windows;

@@ -1,0 +1,53 @@
+using System.Text;
+using Egelke.Eid.Client.Model;
+using zalvimex.eid.reader.Models;
+
+namespace zalvimex.eid.reader.Tests;
+
+public class HelperTests
+{
+    private static string Base64Url(string json) =>
+        Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    [Fact]
+    public void GetUserClaimReadsThePayload()
+    {
+        // 37 bytes of JSON: the unpadded payload needs padding back to a multiple of four.
+        string payload = Base64Url("{\"sub\":\"pharmacist\",\"id_pharmacy\":\"a\"}");
+        Assert.NotEqual(0, payload.Length % 4);
+        string token = $"{Base64Url("{\"alg\":\"HS256\"}")}.{payload}.c2ln";
+
+        Assert.Equal("pharmacist", Helper.GetUserClaim(token, "sub"));
+        Assert.Equal("a", Helper.GetUserClaim(token, "id_pharmacy"));
+        Assert.Null(Helper.GetUserClaim(token, "email"));
+        Assert.Null(Helper.GetUserClaim($"{payload}.c2ln", "sub"));
+    }
+
+    [Fact]
+    public void SavedDataReadsBackAndUnsavedDataIsNull()
+    {
+        string name = "test-" + Guid.NewGuid();
+        Helper.SaveData("Apotheek De Linde", name);
+
+        Assert.Equal("Apotheek De Linde", Helper.ReadData(name));
+        Assert.Null(Helper.ReadData("never-" + Guid.NewGuid()));
+    }
+
+    [Fact]
+    public void TokenExpiresOnceItsLifetimeHasPassed()
+    {
+        var fresh = new ZalvimexToken { expires_in = 3600, created = DateTime.Now };
+        var old = new ZalvimexToken { expires_in = 3600, created = DateTime.Now.AddSeconds(-3601) };
+
+        Assert.False(fresh.HasExpired());
+        Assert.True(old.HasExpired());
+    }
+
+    [Fact]
+    public void CardGenderMapsToTheBackendGender()
+    {
+        Assert.Equal(ZalvimexGender.Male, Gender.Male.ToZalvimexEnumGender());
+        Assert.Equal(ZalvimexGender.Female, Gender.Female.ToZalvimexEnumGender());
+        Assert.Equal(ZalvimexGender.Undefined, ((Gender)7).ToZalvimexEnumGender());
+    }
+}

@@ -9,13 +9,15 @@ public class HelperTests
     private static string Base64Url(string json) =>
         Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
+    internal static string Jwt(string payloadJson) => $"{Base64Url("{\"alg\":\"HS256\"}")}.{Base64Url(payloadJson)}.c2ln";
+
     [Fact]
     public void GetUserClaimReadsThePayload()
     {
-        // 37 bytes of JSON: the unpadded payload needs padding back to a multiple of four.
-        string payload = Base64Url("{\"sub\":\"pharmacist\",\"id_pharmacy\":\"a\"}");
+        // 38 bytes of JSON: the unpadded payload needs padding back to a multiple of four.
+        string token = Jwt("{\"sub\":\"pharmacist\",\"id_pharmacy\":\"a\"}");
+        string payload = token.Split('.')[1];
         Assert.NotEqual(0, payload.Length % 4);
-        string token = $"{Base64Url("{\"alg\":\"HS256\"}")}.{payload}.c2ln";
 
         Assert.Equal("pharmacist", Helper.GetUserClaim(token, "sub"));
         Assert.Equal("a", Helper.GetUserClaim(token, "id_pharmacy"));

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Egelke.Eid.Client.Model;
 using zalvimex.eid.reader.Models;
 
 namespace zalvimex.eid.reader.Tests;
@@ -11,12 +12,13 @@ public class PatientDtoTests
     public void OpenProfileSendsThePatientWithDefaultConsent()
     {
         var pharmacyId = Guid.NewGuid();
+        string token = HelperTests.Jwt($"{{\"sub\":\"apotheker\",\"id_pharmacy\":\"{pharmacyId}\"}}");
         var patient = new PatientDTO
         {
             FirstName = "Anna",
             NationalId = "85041212369",
-            Gender = ZalvimexGender.Female,
-            Consents = AcceptConsentRequestDTO.CreateDefaultConsentDTO("pharmacist", pharmacyId.ToString())
+            Gender = Helper.ToZalvimexEnumGender(Gender.Female),
+            Consents = AcceptConsentRequestDTO.CreateDefaultConsentDTO(Helper.GetUserClaim(token, "sub"), Helper.GetUserClaim(token, "id_pharmacy"))
         };
 
         var json = JsonDocument.Parse(JsonSerializer.Serialize(patient, Web)).RootElement;
@@ -24,13 +26,13 @@ public class PatientDtoTests
         Assert.Equal(2, json.GetProperty("gender").GetInt32());
         var consents = json.GetProperty("consents");
         Assert.Equal(pharmacyId, consents.GetProperty("idPharmacy").GetGuid());
-        Assert.Equal("pharmacist", consents.GetProperty("performerId").GetString());
+        Assert.Equal("apotheker", consents.GetProperty("performerId").GetString());
         var consent = Assert.Single(consents.GetProperty("consents").EnumerateArray());
         Assert.Equal("zalvimex-terms", consent.GetProperty("consentName").GetString());
         Assert.Equal((int)ConsentMethod.OralConsent, consent.GetProperty("method").GetInt32());
         Assert.Equal((int)ConsentStatus.Active, consent.GetProperty("status").GetInt32());
 
-        Assert.Equal(Guid.Empty, AcceptConsentRequestDTO.CreateDefaultConsentDTO("pharmacist", "not-a-guid").IdPharmacy);
+        Assert.Equal(Guid.Empty, AcceptConsentRequestDTO.CreateDefaultConsentDTO("apotheker", "not-a-guid").IdPharmacy);
     }
 
     [Theory]

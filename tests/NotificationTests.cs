@@ -97,11 +97,12 @@ public class NotificationTests : IDisposable
         Assert.True(kept.IsDeleted);
         kept.UndoCommand.Execute(null);
 
-        var body = JsonDocument.Parse(await _backend.WaitForBody("/api/UpdateClickedActivity", 8000)).RootElement;
+        await _backend.WaitForBody("/api/UpdateClickedActivity", 8000);
         await Task.Delay(300);
         Assert.Equal(new[] { kept }, _viewModel.Activities);
         Assert.False(kept.IsDeleted);
-        Assert.Equal(dismissed.ActivityId.ToString(), Assert.Single(ClickedActivityBodies()).GetProperty("activityId").GetString());
+        var body = Assert.Single(ClickedActivityBodies());
+        Assert.Equal(dismissed.ActivityId.ToString(), body.GetProperty("activityId").GetString());
         Assert.Equal("true", body.GetProperty("properties").GetProperty("IsDeleted").GetString());
     }
 

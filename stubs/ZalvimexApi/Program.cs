@@ -21,6 +21,8 @@ app.UseStaticFiles(new StaticFileOptions
     RequestPath = "/releases"
 });
 
+Guid IdOf(JsonObject patient) => patient["id"]!.GetValue<Guid>();
+
 // The user signed in with the request's bearer token, or null.
 User? Caller(HttpRequest request)
 {
@@ -64,7 +66,7 @@ app.MapPost("/api/Patient/create-patient-from-dto", (HttpRequest request, JsonOb
     }
     var key = (user.PharmacyId, nationalId);
     // The same national number again updates the stored patient and keeps its Id.
-    Guid id = patients.TryGetValue(key, out var stored) ? stored["id"]!.GetValue<Guid>() : Guid.NewGuid();
+    Guid id = patients.TryGetValue(key, out var stored) ? IdOf(stored) : Guid.NewGuid();
     patient["id"] = id;
     // Gender comes in as the number that the client writes and goes out as text.
     patient["gender"] = patient["gender"]?.GetValue<int>() switch { 1 => "Male", 2 => "Female", _ => "Undefined" };
@@ -74,7 +76,7 @@ app.MapPost("/api/Patient/create-patient-from-dto", (HttpRequest request, JsonOb
 
 app.MapGet("/pharmacist/contacts/{id:guid}/true", (Guid id) =>
 {
-    var patient = patients.Values.FirstOrDefault(p => p["id"]!.GetValue<Guid>() == id);
+    var patient = patients.Values.FirstOrDefault(p => IdOf(p) == id);
     if (patient == null)
     {
         return Results.NotFound();
@@ -86,7 +88,7 @@ app.MapGet("/pharmacist/contacts/{id:guid}/true", (Guid id) =>
 // The program calls the notification API without a token.
 app.MapPost("/api/CheckPatientEligibility", (EligibilityRequest request) =>
 {
-    var patient = patients.TryGetValue((request.PharmacyId, request.NationalId), out var stored) ? stored["id"]!.GetValue<Guid>() : Guid.Empty;
+    var patient = patients.TryGetValue((request.PharmacyId, request.NationalId), out var stored) ? IdOf(stored) : Guid.Empty;
     List<Activity> open;
     lock (activities)
     {

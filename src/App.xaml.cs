@@ -57,7 +57,15 @@ public partial class App : Application
 
         // H.NotifyIcon creates the icon of a TaskbarIcon kept in resources only on ForceCreate.
         _notifyIcon = (TaskbarIcon)FindResource("NotifyIcon");
-        _notifyIcon.ForceCreate();
+        // No efficiency mode: the program shows its window at start and keeps its priority.
+        _notifyIcon.ForceCreate(false);
+        // A menu asks CanExecute only when bound: Show and Hide are asked again each time it opens.
+        _notifyIcon.ContextMenu.Opened += (_, _) =>
+        {
+            var viewModel = (NotifyIconViewModel)_notifyIcon.DataContext;
+            viewModel.ShowWindowCommand.NotifyCanExecuteChanged();
+            viewModel.HideWindowCommand.NotifyCanExecuteChanged();
+        };
         _notifyIcon.TrayPopup = provider.GetRequiredService<ZalvimexPopup>();
 
         MainWindow = provider.GetRequiredService<MainWindow>();

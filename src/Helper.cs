@@ -149,6 +149,8 @@ namespace zalvimex.eid.reader
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                // A token whose claims could not be checked is not used.
+                tokenModel = null;
             }
             return await Task.FromResult(tokenModel);
         }
@@ -161,7 +163,7 @@ namespace zalvimex.eid.reader
             ZalvimexToken tokenObject = null;
             try
             {
-                var client = new System.Net.Http.HttpClient();
+                using var client = new System.Net.Http.HttpClient();
                 client.DefaultRequestHeaders.Accept.Add(
                     new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
 
@@ -174,7 +176,9 @@ namespace zalvimex.eid.reader
                 {
                     AppSettings settings = scope.ServiceProvider.GetRequiredService<IOptions<AppSettings>>().Value;
 
-                    var response = await client.PostAsync(new Uri(settings.ZalvimexCareApi + "connect/token"), new FormUrlEncodedContent(keyValues));
+                    using var response = await client.PostAsync(new Uri(settings.ZalvimexCareApi + "connect/token"), new FormUrlEncodedContent(keyValues));
+                    // A refused refresh answers an error body, which is neither saved nor returned.
+                    response.EnsureSuccessStatusCode();
                     string responseJson = await response.Content.ReadAsStringAsync();
                     tokenObject = System.Text.Json.JsonSerializer.Deserialize<ZalvimexToken>(responseJson);
                     // created is stamped with the local clock when the response arrives.
@@ -238,8 +242,8 @@ namespace zalvimex.eid.reader
                 return null; // Invalid token format
             }
 
-            // Decode the Base64-encoded payload
-            var base64EncodedPayload = tokenParts[1];
+            // Decode the Base64url-encoded payload: '-' and '_' stand for '+' and '/'
+            var base64EncodedPayload = tokenParts[1].Replace('-', '+').Replace('_', '/');
 
             // Add padding to the Base64 string if needed
             base64EncodedPayload = base64EncodedPayload.PadRight(base64EncodedPayload.Length + (4 - base64EncodedPayload.Length % 4) % 4, '=');
@@ -276,8 +280,8 @@ namespace zalvimex.eid.reader
                 return null; // Invalid token format
             }
 
-            // Decode the Base64-encoded payload
-            var base64EncodedPayload = tokenParts[1];
+            // Decode the Base64url-encoded payload: '-' and '_' stand for '+' and '/'
+            var base64EncodedPayload = tokenParts[1].Replace('-', '+').Replace('_', '/');
 
             // Add padding to the Base64 string if needed
             base64EncodedPayload = base64EncodedPayload.PadRight(base64EncodedPayload.Length + (4 - base64EncodedPayload.Length % 4) % 4, '=');

@@ -119,8 +119,18 @@ namespace zalvimex.eid.reader
 
             if (tokenModel != null && !tokenModel.HasExpired())
             {
-                var pharmacyName = await GetPharmacyNameAPI(tokenModel);
-                Helper.SaveData(pharmacyName, "PHARMACY_NAME");
+                string pharmacyName;
+                try
+                {
+                    pharmacyName = await GetPharmacyNameAPI(tokenModel);
+                    Helper.SaveData(pharmacyName, "PHARMACY_NAME");
+                }
+                catch (Exception ex)
+                {
+                    // Offline: the name saved at the last sign-in is shown.
+                    Logger.LogError("ValidateToken: Could not get the pharmacy name", ex);
+                    pharmacyName = Helper.ReadData("PHARMACY_NAME") ?? string.Empty;
+                }
 
                 // The log file is submitted after every successful login or token check, not only
                 // from the Send logs menu.
@@ -268,9 +278,9 @@ namespace zalvimex.eid.reader
 
             var tokenModel = await GetExistingTokenModel();
 
-            // Any stored token, even an expired one, takes the logout branch; only a missing token
-            // leads to a login attempt.
-            if (tokenModel == null)
+            // A missing or expired token leads to a login attempt, as ValidateToken shows the form;
+            // a valid one takes the logout branch.
+            if (tokenModel == null || tokenModel.HasExpired())
             {
                 var button = (System.Windows.Controls.Button)sender;
                 var username = UsernameTextBox.Text;
@@ -279,7 +289,16 @@ namespace zalvimex.eid.reader
                 // Disabled only for the network call, so a second click cannot start another login
                 // while it is running.
                 button.IsEnabled = false;
-                await LoginAsync(username, password);
+                try
+                {
+                    await LoginAsync(username, password);
+                }
+                catch (Exception ex)
+                {
+                    // Server unreachable or its answer unreadable.
+                    Logger.LogError("LoginButton_Click: Login failed", ex);
+                    MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
                 button.IsEnabled = true;
                 if (RememberMeCheckBox.IsChecked.Value)
                 {
@@ -313,7 +332,7 @@ namespace zalvimex.eid.reader
 
         private async Task LoginAsync(string username, string password)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
 
             var keysValues = new List<KeyValuePair<string, string>>
@@ -369,7 +388,7 @@ namespace zalvimex.eid.reader
 
         private async Task<string> GetPharmacyNameAPI(ZalvimexToken tokenObject)
         {
-            var dashboardClient = new HttpClient
+            using var dashboardClient = new HttpClient
             {
                 DefaultRequestHeaders =
                 {
@@ -387,7 +406,7 @@ namespace zalvimex.eid.reader
 
         private async Task SavePharmacyURL(ZalvimexToken tokenObject)
         {
-            var dashboardClient = new HttpClient
+            using var dashboardClient = new HttpClient
             {
                 DefaultRequestHeaders =
                 {
@@ -475,7 +494,7 @@ namespace zalvimex.eid.reader
                     Logger.LogInfo("CheckUpdatesAvailability new version already checked and it exists");
 
                     this.UpdateButton.IsEnabled = true;
-                    ChangeButtonTextAndIcon("Installeer nieuwe updates", "Icon/updateAvailable.png");
+                    ChangeButtonTextAndIcon(Util.LanguageManager.GetString("InstallNewUpdatesLabel"), "Icon/updateAvailable.png");
                     return;
                 }
                 

@@ -305,7 +305,10 @@ namespace zalvimex.eid.reader
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("Error opening patient profile => {0}", ex.Message);
+                    Logger.LogError("OpenPatientProfile: Error opening patient profile", ex);
+                    // Reset the button's processing state
+                    ProfileButton.Tag = null;
+                    System.Windows.MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             else
@@ -507,10 +510,18 @@ namespace zalvimex.eid.reader
 
                     // Invoke with an async lambda returns at the first await, so both notification
                     // loads can finish after the visibility update below. Guid.Parse requires the
-                    // id_pharmacy claim to be in GUID format.
-                    await _notifyIconViewModel.LoadNotificationFromCardReadAsync(view.Identity.NationalNr, Guid.Parse(pharmacyId));
+                    // id_pharmacy claim to be in GUID format. The returned task is not observed, so
+                    // a failure is logged here.
+                    try
+                    {
+                        await _notifyIconViewModel.LoadNotificationFromCardReadAsync(view.Identity.NationalNr, Guid.Parse(pharmacyId));
 
-                    await _patientNotificationViewModel.LoadNotificationsAsync(view.Identity.NationalNr, Guid.Parse(pharmacyId));
+                        await _patientNotificationViewModel.LoadNotificationsAsync(view.Identity.NationalNr, Guid.Parse(pharmacyId));
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogError("ZalvimexPopup: Loading patient notifications failed", ex);
+                    }
 
                 });
 

@@ -1,5 +1,7 @@
 using System.Text;
 using Egelke.Eid.Client.Model;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using zalvimex.eid.reader.Models;
 
 namespace zalvimex.eid.reader.Tests;
@@ -23,6 +25,29 @@ public class HelperTests
         Assert.Equal("a", Helper.GetUserClaim(token, "id_pharmacy"));
         Assert.Null(Helper.GetUserClaim(token, "email"));
         Assert.Null(Helper.GetUserClaim($"{payload}.c2ln", "sub"));
+
+        // A payload in base64url: this one holds a '_' where plain base64 has a '/'.
+        string accented = Jwt("{\"sub\":\"pharmacist\",\"name\":\"Chloé\"}");
+        Assert.Contains('_', accented.Split('.')[1]);
+        Assert.Equal("Chloé", Helper.GetUserClaim(accented, "name"));
+    }
+
+    [Fact]
+    public async Task RefreshTokenReturnsTheNewTokenAndNullWhenRefused()
+    {
+        using var backend = new FakeBackend();
+        App.scopeFactory = new ServiceCollection().AddSingleton(Options.Create(backend.Settings))
+            .BuildServiceProvider().GetRequiredService<IServiceScopeFactory>();
+        backend.Answer = _ => (200, "{\"access_token\":\"new\",\"refresh_token\":\"r2\",\"expires_in\":3600}");
+
+        var token = await Helper.RefreshToken("r1");
+
+        Assert.Contains("refresh_token=r1", await backend.WaitForBody("/connect/token"));
+        Assert.Equal("new", token.access_token);
+        Assert.False(token.HasExpired());
+
+        backend.Answer = _ => (400, "{\"error\":\"invalid_grant\"}");
+        Assert.Null(await Helper.RefreshToken("r2"));
     }
 
     [Fact]

@@ -86,24 +86,35 @@ public class NotificationTests : IDisposable
     [Fact]
     public async Task CloseDismissesAfterFiveSecondsUnlessUndone()
     {
-        AnswerEligibility(PatientId, "Dismissed", "Kept");
+        AnswerEligibility(PatientId, "Dismissed", "Kept", "Dismissed again");
         await _viewModel.LoadNotificationsAsync(NationalId, PharmacyId);
         var dismissed = _viewModel.Activities[0];
         var kept = _viewModel.Activities[1];
+        var again = _viewModel.Activities[2];
 
         dismissed.CloseCommand.Execute(null);
         kept.CloseCommand.Execute(null);
+        again.CloseCommand.Execute(null);
         Assert.True(dismissed.IsDeleted);
         Assert.True(kept.IsDeleted);
         kept.UndoCommand.Execute(null);
+        again.UndoCommand.Execute(null);
+        // Dismissed again after its undo: its five seconds start over.
+        await Task.Delay(1500);
+        again.CloseCommand.Execute(null);
 
         await _backend.WaitForBody("/api/UpdateClickedActivity", 8000);
         await Task.Delay(300);
-        Assert.Equal(new[] { kept }, _viewModel.Activities);
+        Assert.Equal(new[] { kept, again }, _viewModel.Activities);
         Assert.False(kept.IsDeleted);
         var body = Assert.Single(ClickedActivityBodies());
         Assert.Equal(dismissed.ActivityId.ToString(), body.GetProperty("activityId").GetString());
         Assert.Equal("true", body.GetProperty("properties").GetProperty("IsDeleted").GetString());
+
+        await Task.Delay(2000);
+        Assert.Equal(new[] { kept }, _viewModel.Activities);
+        Assert.Equal(again.ActivityId.ToString(), ClickedActivityBodies()[1].GetProperty("activityId").GetString());
+        Assert.Equal(2, ClickedActivityBodies().Count);
     }
 
     [Fact]

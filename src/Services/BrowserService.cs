@@ -29,27 +29,25 @@ public class BrowserService : Interfaces.IBrowserService
             }
 
             // Start process with the default browser
-            var process = Process.Start(new ProcessStartInfo
+            using var process = Process.Start(new ProcessStartInfo
             {
                 FileName = url,
                 UseShellExecute = true
             });
 
-            // With shell execute, Start can return null when no new process is created. That case
-            // is routed to the balloon as a failure.
-            if (process == null)
+            // With shell execute, Start returns null when the URL goes to a browser that is
+            // already running and no new process is created; the URL was still opened.
+            if (process != null)
             {
-                throw new InvalidOperationException($"Failed to start the browser process for URL {url}.");
+                process.ErrorDataReceived += (sender, e) =>
+                    Logger.LogError($"Browser Process Error: {e.Data}");
+
+                process.Exited += (sender, e) =>
+                    Logger.LogInfo($"Browser Process Exited: {e}");
+
+                process.OutputDataReceived += (sender, e) =>
+                    Logger.LogInfo($"Browser Process Output: {e.Data}");
             }
-
-            process.ErrorDataReceived += (sender, e) =>
-                Logger.LogError($"Browser Process Error: {e.Data}");
-
-            process.Exited += (sender, e) =>
-                Logger.LogInfo($"Browser Process Exited: {e}");
-
-            process.OutputDataReceived += (sender, e) =>
-                Logger.LogInfo($"Browser Process Output: {e.Data}");
 
             Logger.LogInfo("ZalvimexPopup: Browser Has been opened.");
         }

@@ -60,10 +60,12 @@ public partial class PatientNotificationViewModel : ObservableObject
         item.IsDeleted = true;
         // Undo only clears the flag, so the check after the delay sees it.
         SetUndoCommand(item);
+        var undoCommand = item.UndoCommand;
 
         await Task.Delay(5000);
-        // An undo inside the window clears IsDeleted, so the item stays and nothing is sent.
-        if (item.IsDeleted)
+        // An undo inside the window clears IsDeleted, so the item stays and nothing is sent. A
+        // dismissal made again after an undo sets a new undo command and waits its own five seconds.
+        if (item.IsDeleted && item.UndoCommand == undoCommand)
         {
             //Remove the message from UI
             Activities.Remove(item);

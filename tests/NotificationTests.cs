@@ -113,8 +113,9 @@ public class NotificationTests : IDisposable
 
         await Task.Delay(2000);
         Assert.Equal(new[] { kept }, _viewModel.Activities);
-        Assert.Equal(again.ActivityId.ToString(), ClickedActivityBodies()[1].GetProperty("activityId").GetString());
-        Assert.Equal(2, ClickedActivityBodies().Count);
+        var bodies = ClickedActivityBodies();
+        Assert.Equal(2, bodies.Count);
+        Assert.Equal(again.ActivityId.ToString(), bodies[1].GetProperty("activityId").GetString());
     }
 
     [Fact]

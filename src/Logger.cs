@@ -84,7 +84,7 @@ namespace zalvimex.eid.reader
                     // Without a stored token nothing is uploaded and nothing is logged.
                     return;
                 }
-                var pharmacyName = Helper.ReadData("PHARMACY_NAME");
+                var pharmacyName = Helper.ReadData(Constants.PHARMACY_NAME);
                 using var client = new HttpClient();
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", data.access_token);
 

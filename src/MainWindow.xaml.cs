@@ -80,8 +80,8 @@ namespace zalvimex.eid.reader
         /// </summary>
         private void UnCheckedRememberMe(object sender, RoutedEventArgs e)
         {
-            Helper.SaveData(string.Empty, "username");
-            Helper.SaveData(string.Empty, "pwd");
+            Helper.SaveData(string.Empty, Constants.USER_NAME);
+            Helper.SaveData(string.Empty, Constants.PWD);
         }
 
         private void CheckedRememberMe(object sender, RoutedEventArgs e)
@@ -97,15 +97,15 @@ namespace zalvimex.eid.reader
             // Fall back to remembered data
             if (User == string.Empty || pwd == string.Empty)
             {
-                User = Helper.ReadData("username");
-                pwd = Helper.ReadData("pwd");
-                var remembered = Helper.ReadData("REMEMBER_ME") == "REMEMBER_YES";
+                User = Helper.ReadData(Constants.USER_NAME);
+                pwd = Helper.ReadData(Constants.PWD);
+                var remembered = Helper.ReadData(Constants.REMEMBER_ME) == Constants.REMEMBER_YES;
             }
-            Helper.SaveData(User, "username");
-            Helper.SaveData(pwd, "pwd");
+            Helper.SaveData(User, Constants.USER_NAME);
+            Helper.SaveData(pwd, Constants.PWD);
             // ValidateToken and the logout branch restore the form only when this flag is exactly
             // "REMEMBER_YES".
-            Helper.SaveData(RememberMeCheckBox.IsChecked == true ? "REMEMBER_YES" : "REMEMBER_NO", "REMEMBER_ME");
+            Helper.SaveData(RememberMeCheckBox.IsChecked == true ? Constants.REMEMBER_YES : Constants.REMEMBER_NO, Constants.REMEMBER_ME);
         }
 
         private async void ValidateToken()
@@ -123,13 +123,13 @@ namespace zalvimex.eid.reader
                 try
                 {
                     pharmacyName = await GetPharmacyNameAPI(tokenModel);
-                    Helper.SaveData(pharmacyName, "PHARMACY_NAME");
+                    Helper.SaveData(pharmacyName, Constants.PHARMACY_NAME);
                 }
                 catch (Exception ex)
                 {
                     // Offline: the name saved at the last sign-in is shown.
                     Logger.LogError("ValidateToken: Could not get the pharmacy name", ex);
-                    pharmacyName = Helper.ReadData("PHARMACY_NAME") ?? string.Empty;
+                    pharmacyName = Helper.ReadData(Constants.PHARMACY_NAME) ?? string.Empty;
                 }
 
                 // The log file is submitted after every successful login or token check, not only
@@ -152,9 +152,9 @@ namespace zalvimex.eid.reader
                 // Username and password are filled from storage whatever the flag says;
                 // UnCheckedRememberMe stores empty strings, so nothing is restored after opting
                 // out.
-                RememberMeCheckBox.IsChecked = (Helper.ReadData("REMEMBER_ME") == "REMEMBER_YES");
-                UsernameTextBox.Text = Helper.ReadData("username");
-                PasswordBox.Password = Helper.ReadData("pwd");
+                RememberMeCheckBox.IsChecked = (Helper.ReadData(Constants.REMEMBER_ME) == Constants.REMEMBER_YES);
+                UsernameTextBox.Text = Helper.ReadData(Constants.USER_NAME);
+                PasswordBox.Password = Helper.ReadData(Constants.PWD);
                 MinimizeButton.Visibility = Visibility.Hidden;
                 LoginButton.Content = Util.LanguageManager.GetString("LoginButton");
             }
@@ -171,9 +171,9 @@ namespace zalvimex.eid.reader
         {
             // A non-empty stored "pcname" overrides the machine name; null or empty falls back to
             // Environment.MachineName.
-            if(Helper.ReadData("pcname") != null && Helper.ReadData("pcname") != string.Empty)
+            if(Helper.ReadData(Constants.PC_NAME) != null && Helper.ReadData(Constants.PC_NAME) != string.Empty)
             {
-                return Helper.ReadData("pcname");
+                return Helper.ReadData(Constants.PC_NAME);
             }
             return Environment.MachineName;
         }
@@ -319,11 +319,11 @@ namespace zalvimex.eid.reader
                 PasswordLabel.Visibility = Visibility.Visible;
                 UserNameLabel.Visibility = Visibility.Visible;
                 MinimizeButton.Visibility = Visibility.Hidden;
-                if (Helper.ReadData("REMEMBER_ME") == "REMEMBER_YES")
+                if (Helper.ReadData(Constants.REMEMBER_ME) == Constants.REMEMBER_YES)
                 {
                     RememberMeCheckBox.IsChecked = true;
-                    UsernameTextBox.Text = Helper.ReadData("username");
-                    PasswordBox.Password = Helper.ReadData("pwd");
+                    UsernameTextBox.Text = Helper.ReadData(Constants.USER_NAME);
+                    PasswordBox.Password = Helper.ReadData(Constants.PWD);
                 }
             }
             LoginButton.Tag = null;
@@ -369,7 +369,7 @@ namespace zalvimex.eid.reader
 
                 // get pharmacy name from dashboard API
                 var pharmacyName = await GetPharmacyNameAPI(tokenObject);
-                Helper.SaveData(pharmacyName, "PHARMACY_NAME");
+                Helper.SaveData(pharmacyName, Constants.PHARMACY_NAME);
 
                 await Logger.SubmitLogFile();
 

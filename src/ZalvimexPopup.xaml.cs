@@ -732,7 +732,7 @@ namespace zalvimex.eid.reader
             // when the popup loads after that.
             if (CardCacheTimerService._timer
                  != null &&
-                   CardCacheTimerService._timer.ElapsedMilliseconds > 600000L
+                   CardCacheTimerService._timer.ElapsedMilliseconds > CardCacheTimerService.MILISECONDS_TO_KEEP_PATIENT_DATA
                )
             {
 
@@ -771,7 +771,7 @@ namespace zalvimex.eid.reader
                 // For example, with 450000 ms elapsed this logs 150000, which is two and a half
                 // minutes left.
                 Logger
-                .LogInfo($"{nameof(ZalvimexPopup)}: Time has not reached the limit. Remaining milliseconds {600000L - CardCacheTimerService._timer.ElapsedMilliseconds}");
+                .LogInfo($"{nameof(ZalvimexPopup)}: Time has not reached the limit. Remaining milliseconds {CardCacheTimerService.MILISECONDS_TO_KEEP_PATIENT_DATA - CardCacheTimerService._timer.ElapsedMilliseconds}");
 
             }
 

@@ -59,15 +59,15 @@ namespace zalvimex.eid.reader.Models
             switch (value)
             {
                 case ZalvimexGender.Male:
-                    writer.WriteNumberValue(1);
+                    writer.WriteNumberValue((int)ZalvimexGender.Male);
                     break;
 
                 case ZalvimexGender.Female:
-                    writer.WriteNumberValue(2);
+                    writer.WriteNumberValue((int)ZalvimexGender.Female);
                     break;
 
                 default:
-                    writer.WriteNumberValue(3);
+                    writer.WriteNumberValue((int)ZalvimexGender.Undefined);
                     break;
             }
         }

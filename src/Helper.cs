@@ -223,8 +223,8 @@ namespace zalvimex.eid.reader
         /// </summary>
         public static async Task<string> GetUserClaim(string claimType = "sub")
         {
-            var sut = await Helper.GetExistingTokenModel();
-            var jwtToken = sut?.access_token;
+            var tokenModel = await Helper.GetExistingTokenModel();
+            var jwtToken = tokenModel?.access_token;
             
             if (jwtToken == null)
             {

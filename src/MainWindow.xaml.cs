@@ -91,17 +91,17 @@ namespace zalvimex.eid.reader
 
         private void RememberMe()
         {
-            var User = UsernameTextBox.Text;
+            var username = UsernameTextBox.Text;
             var pwd = PasswordBox.Password;
             var remember = RememberMeCheckBox.IsChecked;
             // Fall back to remembered data
-            if (User == string.Empty || pwd == string.Empty)
+            if (username == string.Empty || pwd == string.Empty)
             {
-                User = Helper.ReadData(Constants.USER_NAME);
+                username = Helper.ReadData(Constants.USER_NAME);
                 pwd = Helper.ReadData(Constants.PWD);
                 var remembered = Helper.ReadData(Constants.REMEMBER_ME) == Constants.REMEMBER_YES;
             }
-            Helper.SaveData(User, Constants.USER_NAME);
+            Helper.SaveData(username, Constants.USER_NAME);
             Helper.SaveData(pwd, Constants.PWD);
             // ValidateToken and the logout branch restore the form only when this flag is exactly
             // "REMEMBER_YES".
@@ -396,8 +396,8 @@ namespace zalvimex.eid.reader
                 }
             };
 
-            var pharmacyName = await dashboardClient.GetAsync(new Uri(_settings.ZalvimexDigitalApi + "api/Pharmacy/get-pharmacy-name-authorized"));
-            var resultPharmacyName = await pharmacyName.Content.ReadAsStringAsync();
+            var response = await dashboardClient.GetAsync(new Uri(_settings.ZalvimexDigitalApi + "api/Pharmacy/get-pharmacy-name-authorized"));
+            var resultPharmacyName = await response.Content.ReadAsStringAsync();
             // The endpoint returns a JSON string, so quotes and whitespace are removed; a body of
             // "\"Example\"" becomes Example.
             resultPharmacyName = resultPharmacyName.Replace("\"", "").Trim();
@@ -414,8 +414,8 @@ namespace zalvimex.eid.reader
                 }
             };
 
-            var pharmacyName = await dashboardClient.GetAsync(new Uri(_settings.ZalvimexDigitalApi + "api/Pharmacy/get-pharmacy-url-authorized"));
-            var result = await pharmacyName.Content.ReadAsStringAsync();
+            var response = await dashboardClient.GetAsync(new Uri(_settings.ZalvimexDigitalApi + "api/Pharmacy/get-pharmacy-url-authorized"));
+            var result = await response.Content.ReadAsStringAsync();
 
             // DPAPI with CurrentUser scope: only the same Windows account on this machine can
             // decrypt the saved URL. No extra entropy is used.

@@ -51,7 +51,7 @@ namespace zalvimex.eid.reader
                 // Only the latest response is kept. If the eligibility call throws, this line is
                 // never reached and the previous result stays shown.
                 Notifications.Clear();
-                var eRMetadata = new EligibilityResponseModel
+                var notification = new EligibilityResponseModel
                 {
                     idPatient = loaded.idPatient,
                     Color = loaded.Color,
@@ -61,7 +61,7 @@ namespace zalvimex.eid.reader
                 // property notifications and updates the tray icon.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    Notifications.Add(eRMetadata);
+                    Notifications.Add(notification);
                 });
             }
             catch (Exception ex)

@@ -88,7 +88,7 @@ namespace zalvimex.eid.reader
         private AppSettings _settings { get; set; }
 
         /// ZalvimexToken Model that holds returned access token
-        private ZalvimexToken _salvustToken { get; set; }
+        private ZalvimexToken _zalvimexToken { get; set; }
 
         public static readonly DependencyProperty LastNameProperty =
             DependencyProperty.Register("LastName",
@@ -172,7 +172,7 @@ namespace zalvimex.eid.reader
 
             Logger.LogInfo("OpenPatientProfile: Checking if token exists.");
 
-            // The token is read again on every click instead of using _salvustToken, so a sign-in
+            // The token is read again on every click instead of using _zalvimexToken, so a sign-in
             // that happens after the popup loaded is picked up here.
             ZalvimexToken tokenObject =
             await Helper.GetExistingTokenModel();
@@ -268,17 +268,17 @@ namespace zalvimex.eid.reader
                     {
 
                         // Deserialize JSON response to PatientDTO
-                        var jsonString = await response.Content.ReadFromJsonAsync<PatientDTO>();
+                        var createdPatient = await response.Content.ReadFromJsonAsync<PatientDTO>();
 
                         Logger.LogInfo("OpenPatientProfile: Data was read!");
 
                         // ZalvimexWebUrl also has to end with a slash. The created patient's Id
                         // goes into the path.
-                        var content = $"{_settings.ZalvimexWebUrl}pharmacist/contacts/{jsonString.Id}/true";
+                        var profileUrl = $"{_settings.ZalvimexWebUrl}pharmacist/contacts/{createdPatient.Id}/true";
 
-                        Logger.LogInfo("OpenPatientProfile: Opening browser with url: " + content);
+                        Logger.LogInfo("OpenPatientProfile: Opening browser with url: " + profileUrl);
 
-                        _patientNotificationViewModel.OpenBrowser(content, privateMode: false);
+                        _patientNotificationViewModel.OpenBrowser(profileUrl, privateMode: false);
 
                     }
                     else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
@@ -531,19 +531,19 @@ namespace zalvimex.eid.reader
 
                     Logger.LogInfo($"ZalvimexPopup: InsertCardErrorTextLabel marked as hidden.");
 
-                    // _salvustToken is only set in Window_Loaded, so a card read before the popup
+                    // _zalvimexToken is only set in Window_Loaded, so a card read before the popup
                     // has loaded shows the login prompt instead of the profile button.
-                    ProfileButton.Visibility = _salvustToken == null ? Visibility.Hidden : Visibility.Visible;
+                    ProfileButton.Visibility = _zalvimexToken == null ? Visibility.Hidden : Visibility.Visible;
 
                     // The status label always follows the profile button's visibility.
                     CardReaderStatusLabel.Visibility = ProfileButton.Visibility;
 
-                    var tokenStatus = _salvustToken == null ? "Is Null" : "Is Not Null";
+                    var tokenStatus = _zalvimexToken == null ? "Is Null" : "Is Not Null";
 
                     Logger
                     .LogInfo($"ZalvimexPopup: ProfileButton visibility is updated and token status {tokenStatus}.");
 
-                    AskLoginTextLabel.Visibility = _salvustToken == null ? Visibility.Visible : Visibility.Hidden;
+                    AskLoginTextLabel.Visibility = _zalvimexToken == null ? Visibility.Visible : Visibility.Hidden;
 
                     Logger
                     .LogInfo($"ZalvimexPopup: AskLoginTextLabel visibility changed and token status {tokenStatus}.");
@@ -662,10 +662,10 @@ namespace zalvimex.eid.reader
             Logger.LogInfo("ZalvimexPopup: Reading Token");
 
             // First, let's check if the token exists
-            _salvustToken = await Helper.GetExistingTokenModel();
+            _zalvimexToken = await Helper.GetExistingTokenModel();
 
             // Without a token the card is not read, and only the login prompt is shown.
-            if (_salvustToken == null)
+            if (_zalvimexToken == null)
             {
 
                 // No token, caller should redirect to the login.
@@ -792,11 +792,11 @@ namespace zalvimex.eid.reader
 
                 //First, we close any open main window and then open a new one
 
-                foreach (var _currentWindow in Application.Current.Windows.OfType<MainWindow>())
+                foreach (var window in Application.Current.Windows.OfType<MainWindow>())
                 {
                     // Every open MainWindow is closed, so at most one login window exists
                     // afterwards.
-                    _currentWindow.Close();
+                    window.Close();
                 }
 
                 Logger

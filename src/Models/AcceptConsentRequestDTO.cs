@@ -15,10 +15,10 @@ namespace zalvimex.eid.reader.Models
     /// </summary>
     public static AcceptConsentRequestDTO CreateDefaultConsentDTO(string? performerId = null, string? pharmacyId = null)
     {
-        var pharmacyIdf = Guid.Empty;
+        var pharmacyGuid = Guid.Empty;
         // A null or unparsable pharmacy id leaves IdPharmacy as Guid.Empty, because TryParse
         // writes Empty on failure.
-        Guid.TryParse(pharmacyId, out pharmacyIdf);
+        Guid.TryParse(pharmacyId, out pharmacyGuid);
         return new AcceptConsentRequestDTO
         {
             SubjectId = Guid.Empty,
@@ -26,7 +26,7 @@ namespace zalvimex.eid.reader.Models
             SubjectType = "Patient",
             PerformerId = performerId,
             PerformerType = "Pharmacist",
-            IdPharmacy = pharmacyIdf,
+            IdPharmacy = pharmacyGuid,
             Consents = new List<ConsentByNameDTO>
             {
                 new ConsentByNameDTO

@@ -67,8 +67,7 @@ namespace zalvimex.eid.reader
                 {
                     byte[] dataBytes = new byte[stream.Length];
                     stream.Read(dataBytes, 0, dataBytes.Length);
-                    string sut = Encoding.UTF8.GetString(dataBytes);
-                    return sut;
+                    return Encoding.UTF8.GetString(dataBytes);
                 }
             }
             catch (Exception ex)
@@ -109,7 +108,7 @@ namespace zalvimex.eid.reader
 
                 if (encryptedToken == null || encryptedToken.Length == 0)
                 {
-                    return await Task.FromResult(tokenModel);
+                    return tokenModel;
                 }
 
                 byte[] tokenData = ProtectedData.Unprotect(encryptedToken, null, DataProtectionScope.CurrentUser);
@@ -120,7 +119,7 @@ namespace zalvimex.eid.reader
 
                 if (tokenModel == null)
                 {
-                    return await Task.FromResult(tokenModel);
+                    return tokenModel;
                 }
 
                 if (!string.IsNullOrWhiteSpace(tokenModel.access_token))
@@ -135,7 +134,7 @@ namespace zalvimex.eid.reader
                         // another environment is dropped. A token without an iss claim is kept.
                         if (claimIss != null && !string.IsNullOrWhiteSpace(claimIss) && !settings.ZalvimexCareApi.Contains(claimIss))
                         {
-                            return await Task.FromResult<ZalvimexToken>(null);
+                            return null;
                         }
                     }
 
@@ -152,7 +151,7 @@ namespace zalvimex.eid.reader
                 // A token whose claims could not be checked is not used.
                 tokenModel = null;
             }
-            return await Task.FromResult(tokenModel);
+            return tokenModel;
         }
         /// <summary>
         /// Posts the refresh token to connect/token and persists the new token before returning it.
@@ -190,7 +189,7 @@ namespace zalvimex.eid.reader
             {
                 Console.WriteLine(ex.Message);
             }
-            return await Task.FromResult(tokenObject);
+            return tokenObject;
         }
         /// <summary>
         /// Overwrites the previously stored token with its DPAPI-protected JSON form.

@@ -93,13 +93,11 @@ namespace zalvimex.eid.reader
         {
             var username = UsernameTextBox.Text;
             var pwd = PasswordBox.Password;
-            var remember = RememberMeCheckBox.IsChecked;
             // Fall back to remembered data
             if (username == string.Empty || pwd == string.Empty)
             {
                 username = Helper.ReadData(Constants.USER_NAME);
                 pwd = Helper.ReadData(Constants.PWD);
-                var remembered = Helper.ReadData(Constants.REMEMBER_ME) == Constants.REMEMBER_YES;
             }
             Helper.SaveData(username, Constants.USER_NAME);
             Helper.SaveData(pwd, Constants.PWD);

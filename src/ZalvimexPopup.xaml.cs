@@ -501,9 +501,6 @@ namespace zalvimex.eid.reader
                 String idPharmacy = await
                     Helper.GetUserClaim("id_pharmacy");
 
-                String pharmacyId =
-                    idPharmacy;
-
                 //Load notifications
                 this.Dispatcher.Invoke(async () =>
                 {
@@ -514,9 +511,9 @@ namespace zalvimex.eid.reader
                     // a failure is logged here.
                     try
                     {
-                        await _notifyIconViewModel.LoadNotificationFromCardReadAsync(view.Identity.NationalNr, Guid.Parse(pharmacyId));
+                        await _notifyIconViewModel.LoadNotificationFromCardReadAsync(view.Identity.NationalNr, Guid.Parse(idPharmacy));
 
-                        await _patientNotificationViewModel.LoadNotificationsAsync(view.Identity.NationalNr, Guid.Parse(pharmacyId));
+                        await _patientNotificationViewModel.LoadNotificationsAsync(view.Identity.NationalNr, Guid.Parse(idPharmacy));
                     }
                     catch (Exception ex)
                     {

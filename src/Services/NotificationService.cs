@@ -55,7 +55,6 @@ public class NotificationService : INotificationService
 
         if (!response.IsSuccessStatusCode)
         {
-            var responseContent = await response.Content.ReadAsStringAsync();
             Logger.LogError($"Failed to update clicked activity: {response.StatusCode}");
             throw new Exception($"Failed to update clicked activity: {response.StatusCode}");
         }

@@ -40,7 +40,7 @@ namespace zalvimex.eid.reader
         public static Task _taskToRemoveData;
 
         /// Patient View Models
-        private readonly Viewmodels.PatientNotificationViewModel _patientNotificationViewModel;
+        private readonly PatientNotificationViewModel _patientNotificationViewModel;
 
         private readonly NotifyIconViewModel _notifyIconViewModel;
 
@@ -102,13 +102,13 @@ namespace zalvimex.eid.reader
         {
             InitializeComponent();
             _settings = settings.Value;
-            _patientNotificationViewModel = new zalvimex.eid.reader.Viewmodels.PatientNotificationViewModel(new zalvimex.eid.reader.Services.NotificationService(settings), new BrowserService(), settings);
+            _patientNotificationViewModel = new PatientNotificationViewModel(new NotificationService(settings), new BrowserService(), settings);
             _notifyIconViewModel = new NotifyIconViewModel(settings);
             DataContext = _patientNotificationViewModel;
 
             // LanguageManager's event is static and keeps this popup referenced until ShutDown
             // unsubscribes.
-            zalvimex.eid.reader.Util.LanguageManager.LanguageChanged += OnLanguageChanged;
+            LanguageManager.LanguageChanged += OnLanguageChanged;
 
             // Initialize the card reader
 
@@ -227,7 +227,7 @@ namespace zalvimex.eid.reader
                          streetName = view.Address.StreetAndNumber,
                          city = view.Address.Municipality,
                          SourceInformation = "eID",
-                         Language = zalvimex.eid.reader.Util.LanguageManager.BackendLanguageValue,
+                         Language = LanguageManager.BackendLanguageValue,
                          Consents = AcceptConsentRequestDTO.CreateDefaultConsentDTO(userId, idPharmacy)
                      };
 
@@ -486,7 +486,7 @@ namespace zalvimex.eid.reader
                 // This model is the cache that the ten-minute timer clears. Whether it is present
                 // decides if the error texts are shown when no card can be read.
                 App._patientModel =
-                new zalvimex.eid.reader.Models.PatientModel
+                new PatientModel
                 {
                     firstName = view.Identity.FirstNames,
                     lastName = view.Identity.Surname,
@@ -925,7 +925,7 @@ namespace zalvimex.eid.reader
             .LogInfo($"{nameof(ZalvimexPopup)}: Application Shutdown Triggered");
 
             //Dispose events
-            zalvimex.eid.reader.Util.LanguageManager.LanguageChanged -= OnLanguageChanged;
+            LanguageManager.LanguageChanged -= OnLanguageChanged;
 
             // Call Application ShutDown Event.
             Application.Current.Shutdown();
